@@ -39,6 +39,11 @@ namespace melbenex
                 if (hkcuKey != null)
                 {
                     m_nSocketPort = Convert.ToInt32(hkcuKey.GetValue("SocketPort", 27027));
+                    String sSocketAddress = (String)hkcuKey.GetValue("SocketAddress");
+                    if (sSocketAddress != null)
+                    {
+                        m_ipAddress = IPAddress.Parse(sSocketAddress);
+                    }
                 }
             }
             catch (Exception e)
