@@ -38,6 +38,8 @@ namespace melbenex
         {
             ProviderLog.Verbose("Reinitiliazing the provider", 10);
             m_bReady = false;
+            m_bVersionOk = false;           // the log's version is read again
+            m_bVersionSignaled = false;
             Init();
             if (!m_bReady)
             {
@@ -285,7 +287,9 @@ namespace melbenex
                 if (!sSprvsLogFile.Equals(m_sSprvsLogFile))
                 {
                     m_lFileLen = 0;
+                    m_fsw.EnableRaisingEvents = false;     // Mono's watcher takes a new filter only when it starts again
                     m_fsw.Filter = Path.GetFileName(sSprvsLogFile);
+                    m_fsw.EnableRaisingEvents = true;
                     m_sSprvsLogFile = sSprvsLogFile;
 
                     DateTime tomorrow = DateTime.Today.AddDays(1);
