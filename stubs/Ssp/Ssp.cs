@@ -34,6 +34,9 @@ namespace melbenex
             {
                 using (Socket s = listener.AcceptSocket())
                 {
+                    // closes with a reset, even when stopped: Mono takes a port's closing connections for
+                    // listeners, and SSPIPC would find an SSP that is gone
+                    s.LingerState = new LingerOption(true, 0);
                     byte[] recv = new byte[4096];
                     string sCmd = Encoding.ASCII.GetString(recv, 0, s.Receive(recv));
                     Console.WriteLine("received " + sCmd);
@@ -51,10 +54,7 @@ namespace melbenex
                         sAnswer = "unknown command " + sCmd;
                     }
                     s.Send(Encoding.ASCII.GetBytes(sAnswer));
-                    // lets the client read the answer, then closes with a reset: Mono takes a port's
-                    // closing connections for listeners, and SSPIPC would find an SSP that is gone
-                    s.Poll(100000, SelectMode.SelectRead);
-                    s.LingerState = new LingerOption(true, 0);
+                    s.Poll(100000, SelectMode.SelectRead);      // lets the client read the answer
                 }
             }
         }
