@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -17,6 +20,8 @@ namespace melbenex.Tests
     /// points the registry and the event log at the tests' own folders before the provider touches them
     public class ProviderFixture : IDisposable
     {
+        public const string Header = "# Mega Supervision File Version: 1.0";
+
         public readonly string m_sDir;
         public readonly string m_sEventLogDir;
         public readonly int m_nSspPort;
@@ -40,20 +45,21 @@ namespace melbenex.Tests
 
         public void Dispose()
         {
-            File.Delete((string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Mega\WmiProvider").GetValue("LogFileName"));
+            File.Delete(ProviderLogFile());
             Directory.Delete(m_sDir, true);
         }
 
-        /// the 54 columns of a supervision line, every indicator 1
-        public static string[] Cols(string sType, string sConnectionId, DateTime dtSent)
+        /// the 54 columns of a supervision line, every indicator 1; sent 10 minutes ago unless said
+        /// otherwise, so that only the MEGA_Performance tests have processes in its 4-minute window
+        public static string[] Cols(string sType, string sConnectionId, int nMinutesAgo = 10)
         {
-            string[] sCols = Enumerable.Repeat("1", BrimeRoUtilColumns).ToArray();
-            sCols[0] = dtSent.ToString("yyyy-MM-dd HH:mm:ss");
+            string[] sCols = Enumerable.Repeat("1", 54).ToArray();
+            sCols[0] = DateTime.Now.AddMinutes(-nMinutesAgo).ToString("yyyy-MM-dd HH:mm:ss");
             sCols[1] = "HOST";
             sCols[2] = sConnectionId;
             sCols[3] = "EVT";
             sCols[40] = "macro";
-            sCols[49] = "4242_20261210";
+            sCols[49] = "pid";
             sCols[50] = "I";
             sCols[51] = sType;
             sCols[52] = "session";
@@ -61,14 +67,12 @@ namespace melbenex.Tests
             return sCols;
         }
 
-        public const int BrimeRoUtilColumns = 54;
-
         public static string Line(string[] sCols)
         {
             return string.Join("\t", sCols) + "\t";
         }
 
-        /// writes a supervision log under the tests' folder and returns its path
+        /// writes a file under the tests' folder and returns its path
         public string WriteLog(string sName, string sHeader, params string[] sLines)
         {
             string sPath = Path.Combine(m_sDir, sName);
@@ -76,7 +80,14 @@ namespace melbenex.Tests
             return sPath;
         }
 
-        public const string Header = "# Mega Supervision File Version: 1.0";
+        /// appends lines in one write, shared as the SSP's writer shares the log with the provider's reader
+        public static void Append(string sPath, params string[][] sLines)
+        {
+            using (StreamWriter sw = new StreamWriter(new FileStream(sPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+            {
+                sw.Write(string.Concat(sLines.Select(sCols => Line(sCols) + Environment.NewLine)));
+            }
+        }
 
         /// names the log and the domain file in the registry, then restarts the provider as WMI would
         public string Restart(string sLogFile, string sDomainFile = null)
@@ -102,6 +113,95 @@ namespace melbenex.Tests
         public static MegaSSPProvider Ssp()
         {
             return MegaSSPProvider.GetMegaSSPList().Cast<MegaSSPProvider>().Single();
+        }
+
+        public static MegaPerformance Performance()
+        {
+            return MegaPerformance.GetMegaSnapshot().Cast<MegaPerformance>().Single();
+        }
+
+        public static bool WaitUntil(Func<bool> fDone)
+        {
+            for (int i = 0; i < 100 && !fDone(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return fDone();
+        }
+
+        public static string ProviderLogFile()
+        {
+            return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Mega\WmiProvider").GetValue("LogFileName");
+        }
+
+        /// the MegaLog entry that holds a text, as Mono's local event log writes it, or null
+        public string MegaLogEntry(string sText)
+        {
+            string sDir = Path.Combine(m_sEventLogDir, "MegaLog");
+            string sEntry = null;
+            WaitUntil(() => (sEntry = Directory.Exists(sDir)
+                ? Directory.GetFiles(sDir, "*.log").Select(File.ReadAllText).FirstOrDefault(s => s.Contains(sText))
+                : null) != null);
+            return sEntry;
+        }
+    }
+
+    /// what the provider writes on standard output, where stubs/Wmi delivers the events it fires
+    public sealed class Events : IDisposable
+    {
+        private readonly TextWriter m_twConsole = Console.Out;
+        private readonly StringWriter m_swEvents = new StringWriter();
+
+        public Events()
+        {
+            Console.SetOut(m_swEvents);
+        }
+
+        public bool Fired(string sEvent)
+        {
+            return ProviderFixture.WaitUntil(() => Text().Contains(sEvent));
+        }
+
+        public string Text()
+        {
+            lock (Console.Out)
+            {
+                return m_swEvents.ToString();
+            }
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(m_twConsole);
+        }
+    }
+
+    /// stubs/Ssp, started on the tests' SSP port: it plays MEGA's SSP on 127.0.0.1
+    public sealed class SspStandIn : IDisposable
+    {
+        private readonly Process m_process;
+
+        public SspStandIn(string sLogFile, int nPort)
+        {
+            string sExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ssp.exe");
+            m_process = Process.Start(new ProcessStartInfo("mono", "\"" + sExe + "\" \"" + sLogFile + "\" " + nPort)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            Assert.StartsWith("SSP stand-in listening", NextLine());
+        }
+
+        public string NextLine()
+        {
+            Task<string> tLine = m_process.StandardOutput.ReadLineAsync();
+            return tLine.Wait(10000) ? tLine.Result : null;
+        }
+
+        public void Dispose()
+        {
+            m_process.Kill();
+            m_process.WaitForExit();
         }
     }
 }
