@@ -226,6 +226,10 @@ namespace melbenex
                                         sDir = Path.GetDirectoryName(m_sSprvsLogFile);
                                         sFileName = Path.GetFileName(m_sSprvsLogFile);
 
+                                        if (m_fsw != null)
+                                        {
+                                            m_fsw.Dispose();        // a restart watches with the new watcher only
+                                        }
                                         m_fsw = new FileSystemWatcher(sDir, sFileName);
                                         m_fsw.Filter = sFileName;
                                         m_fsw.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess;
