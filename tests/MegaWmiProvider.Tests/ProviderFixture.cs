@@ -45,8 +45,11 @@ namespace melbenex.Tests
 
         public void Dispose()
         {
-            File.Delete(ProviderLogFile());
             Directory.Delete(m_sDir, true);
+            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Mega\WmiProvider") != null)
+            {
+                File.Delete(ProviderLogFile());
+            }
         }
 
         /// the 54 columns of a supervision line, every indicator 1; sent 10 minutes ago unless said
