@@ -182,6 +182,7 @@ namespace melbenex
                                                         catch (Exception e)
                                                         {
                                                             ProviderLog.ErrorReport("ERR014 - fail to read supervision log version : " + e.Message);
+                                                            sLine = null;
                                                         }
                                                         if (sLine != null)
                                                         {
@@ -198,7 +199,10 @@ namespace melbenex
 
                                                     if (m_MgProcessPerf != null)
                                                     {
-                                                        m_MgProcessPerf.Update(ref m_diMgProcessProvider);
+                                                        lock (m_diMgProcessProvider)
+                                                        {
+                                                            m_MgProcessPerf.Update(ref m_diMgProcessProvider);
+                                                        }
                                                     }
 
                                                     tr.Close();
@@ -321,7 +325,10 @@ namespace melbenex
             Init();
             MegaProcessProvider iMegaProcessProvider = null;
 
-            m_diMgProcessProvider.TryGetValue(sProcessId, out iMegaProcessProvider);
+            lock (m_diMgProcessProvider)
+            {
+                m_diMgProcessProvider.TryGetValue(sProcessId, out iMegaProcessProvider);
+            }
 
             return iMegaProcessProvider;
         }
@@ -330,7 +337,10 @@ namespace melbenex
             ProviderLog.Verbose("GetProcessProvider list", 10);
             Init();
 
-            return m_diMgProcessProvider.Values;
+            lock (m_diMgProcessProvider)
+            {
+                return m_diMgProcessProvider.Values.ToList();      // WMI enumerates a copy while the watcher adds processes
+            }
         }
         static private Boolean ComputeSprvsData(String sLine, Boolean bInit)
         {
@@ -401,14 +411,17 @@ namespace melbenex
 
                     MegaProcessProvider iMegaProcessProvider = null;
 
-                    if (m_diMgProcessProvider.ContainsKey(sProcessProviderId))
+                    lock (m_diMgProcessProvider)
                     {
-                        m_diMgProcessProvider.TryGetValue(sProcessProviderId, out iMegaProcessProvider);
-                    }
-                    else
-                    {
-                        iMegaProcessProvider = new MegaProcessProvider(sProcessProviderId, ref sCols);
-                        m_diMgProcessProvider.Add(sProcessProviderId, iMegaProcessProvider);
+                        if (m_diMgProcessProvider.ContainsKey(sProcessProviderId))
+                        {
+                            m_diMgProcessProvider.TryGetValue(sProcessProviderId, out iMegaProcessProvider);
+                        }
+                        else
+                        {
+                            iMegaProcessProvider = new MegaProcessProvider(sProcessProviderId, ref sCols);
+                            m_diMgProcessProvider.Add(sProcessProviderId, iMegaProcessProvider);
+                        }
                     }
                     if (iMegaProcessProvider == null)
                     {
@@ -462,7 +475,10 @@ namespace melbenex
 
                     if (m_MgProcessPerf != null)
                     {
-                        m_MgProcessPerf.Update(ref m_diMgProcessProvider);
+                        lock (m_diMgProcessProvider)        // watcher events come on pool threads
+                        {
+                            m_MgProcessPerf.Update(ref m_diMgProcessProvider);
+                        }
                     }
                 }
                 catch (Exception ex)

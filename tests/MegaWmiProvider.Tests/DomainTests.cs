@@ -53,6 +53,9 @@ namespace melbenex.Tests
                 Assert.False(d.IsValueInDomain("A", "OPEN", 47, "21"));
                 Assert.True(d.IsValueInDomain("S", "EVT", 49, "999"));     // PID_CREATIONDATE is no indicator
             }
+
+            ProviderFixture.SetValue(@"SOFTWARE\Mega\supervision", "domain", null);
+            Assert.False(domain.SaveDomain(false));     // no domain file named: nothing to write to
         }
 
         private static string[] Columns(string sLine)

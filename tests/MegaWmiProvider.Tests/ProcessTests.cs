@@ -93,6 +93,23 @@ namespace melbenex.Tests
         }
 
         [Fact]
+        public void ANewProcessDoesNotBreakTheListThatWmiIsEnumerating()
+        {
+            string sLog = m_fixture.WriteLog("enumerated.txt", ProviderFixture.Header, ProviderFixture.Line(Snapshot("enumerated", "1")));
+            m_fixture.Restart(sLog);
+            bool bAppended = false;
+            foreach (MegaProcessProvider process in MegaProcessProvider.GetMegaProcessList())
+            {
+                if (!bAppended)
+                {
+                    ProviderFixture.Append(sLog, Snapshot("added", "1"));
+                    bAppended = ProviderFixture.WaitUntil(() => MegaProcessProvider.GetInstance("addedpid") != null);
+                }
+            }
+            Assert.True(bAppended);
+        }
+
+        [Fact]
         public void ALogOfAnotherVersionIsNotReadAndTheProviderLogSaysSo()
         {
             m_fixture.Restart(m_fixture.WriteLog("version2.txt", "# Mega Supervision File Version: 2.0", ProviderFixture.Line(Snapshot("version2", "1"))));
@@ -128,7 +145,7 @@ namespace melbenex.Tests
             Assert.Equal(2, performance.ERRORS);
 
             sSpro[17] = "90";
-            ProviderFixture.Append(sLog, sSpro);
+            ProviderFixture.Append(sLog, ProviderFixture.Cols("A", "nosnapshot", 0), sSpro);      // a process with no snapshot yet is left out
             Assert.True(ProviderFixture.WaitUntil(() => ProviderFixture.Performance().GBMM_DATAREAD_CNT == 100
                 && ProviderFixture.Performance().GBMM_DATAREAD_AVG == 28));     // (10 * 10 + 90 * 30) / 100
         }

@@ -148,6 +148,10 @@ namespace melbenex
                 DateTime dRef;
                 foreach (MegaProcessProvider sspmwebj_item in diMgProcessProvider.Values)
                 {
+                    if (sspmwebj_item.EVENTSENDTIME == null)
+                    {
+                        continue;       // no snapshot of that process yet
+                    }
                     dRef = DateTime.Parse(sspmwebj_item.EVENTSENDTIME);
                     ProviderLog.ErrorReport("process (DateTime.Now - timeStamp).TotalMinutes = "+(DateTime.Now- dRef).TotalMinutes);
                     if ((DateTime.Now- dRef).TotalMinutes <= 4 )

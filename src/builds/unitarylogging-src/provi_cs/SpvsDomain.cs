@@ -43,7 +43,7 @@ namespace melbenex
 
             sDomainFileName = SprvsDomain.CfgRead("supervision", "domain", "");
 
-            if (sDomainFileName != null)
+            if (sDomainFileName != null && sDomainFileName.Length > 0)
             {
                 if (File.Exists(sDomainFileName))
                 {
