@@ -395,7 +395,7 @@ namespace melbenex
                         if (!m_domain.IsValueInDomain(sCols[(int)CDefs.SPRVS_EVENT_TYPE], sCols[(int)CDefs.SPRVS_EVENT_CODE], i, sCols[i]))
                         {
                             bBadDomain = true;
-                            sCols_ndx += (string)BrimeRoUtil.SPRVSCOLS_INFOS[i, 0];
+                            sCols_ndx += (string)SprvsUtil.SPRVSCOLS_INFOS[i, 0];
                             sCols_ndx += "("+i+");";
                         }
                     }

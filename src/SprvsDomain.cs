@@ -183,7 +183,7 @@ namespace melbenex
         {
             bool bRet = true;
 
-            if (m_bLoaded && (bool)BrimeRoUtil.SPRVSCOLS_INFOS[nCol, 2])
+            if (m_bLoaded && (bool)SprvsUtil.SPRVSCOLS_INFOS[nCol, 2])
             {
                 if (sEventType.Equals("S"))
                 {

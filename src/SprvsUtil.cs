@@ -5,7 +5,7 @@ using System.IO;
 
 namespace melbenex 
 {
-  class BrimeRoUtil
+  class SprvsUtil
   {
 
     public const int    SPRVSCOL_EVENTSENDTIME=0;
@@ -180,11 +180,11 @@ namespace melbenex
 
       public SprvsEventDomain(String  sKey, String  sType)
       {
-          naMax = new int[BrimeRoUtil.SPRVSCOL_EMPTY];
-          naMin = new int[BrimeRoUtil.SPRVSCOL_EMPTY];
+          naMax = new int[SprvsUtil.SPRVSCOL_EMPTY];
+          naMin = new int[SprvsUtil.SPRVSCOL_EMPTY];
           sEventKey = sKey;  
           sEventType = sType;  
-          for (int nCol = 0; nCol < BrimeRoUtil.SPRVSCOL_EMPTY; nCol++)
+          for (int nCol = 0; nCol < SprvsUtil.SPRVSCOL_EMPTY; nCol++)
           {
              naMax[nCol] = naMin[nCol] = 0;
           }
@@ -196,21 +196,21 @@ namespace melbenex
           String  s1 = "";
           String  s2 = "";
 
-          for (int nCol = 0; nCol < BrimeRoUtil.SPRVSCOL_EMPTY; nCol++)
+          for (int nCol = 0; nCol < SprvsUtil.SPRVSCOL_EMPTY; nCol++)
           { 
-              if (BrimeRoUtil.SPRVSCOLS_INFOS[nCol, BrimeRoUtil.SPRVSCOLINFO_DOMAIN].Equals(true))
+              if (SprvsUtil.SPRVSCOLS_INFOS[nCol, SprvsUtil.SPRVSCOLINFO_DOMAIN].Equals(true))
               {
                  s1 += naMax[nCol];
                  s2 += naMin[nCol];
               }
               else
-              if (nCol== BrimeRoUtil.SPRVSCOL_EVENTNAME)
+              if (nCol== SprvsUtil.SPRVSCOL_EVENTNAME)
               {
                  s1 += sEventKey;
                  s2 += sEventKey;
               }
               else
-              if (nCol== BrimeRoUtil.SPRVSCOL_EVENTTYPE)
+              if (nCol== SprvsUtil.SPRVSCOL_EVENTTYPE)
               {
                  s1 += sEventType;
                  s2 += sEventType;
@@ -228,9 +228,9 @@ namespace melbenex
       public bool UpdateDomain(ref   String[]  sFields)
       {
           bool bOk = true;
-          for (int nCol = 0; nCol < BrimeRoUtil.SPRVSCOL_EMPTY; nCol++)
+          for (int nCol = 0; nCol < SprvsUtil.SPRVSCOL_EMPTY; nCol++)
           {
-             if (BrimeRoUtil.SPRVSCOLS_INFOS[nCol, BrimeRoUtil.SPRVSCOLINFO_DOMAIN].Equals(true))
+             if (SprvsUtil.SPRVSCOLS_INFOS[nCol, SprvsUtil.SPRVSCOLINFO_DOMAIN].Equals(true))
 
              {
                  int val=0;
