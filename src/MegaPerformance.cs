@@ -146,47 +146,47 @@ namespace melbenex
             try
             {
                 DateTime dRef;
-                foreach (MegaProcessProvider sspmwebj_item in diMgProcessProvider.Values)
+                foreach (MegaProcessProvider iMegaProcessProvider in diMgProcessProvider.Values)
                 {
-                    if (sspmwebj_item.EVENTSENDTIME == null)
+                    if (iMegaProcessProvider.EVENTSENDTIME == null)
                     {
                         continue;       // no snapshot of that process yet
                     }
-                    dRef = DateTime.Parse(sspmwebj_item.EVENTSENDTIME);
+                    dRef = DateTime.Parse(iMegaProcessProvider.EVENTSENDTIME);
                     ProviderLog.ErrorReport("process (DateTime.Now - timeStamp).TotalMinutes = "+(DateTime.Now- dRef).TotalMinutes);
                     if ((DateTime.Now- dRef).TotalMinutes <= 4 )
                     {
-						if (sspmwebj_item.ProcessType.Equals("I")) { ActiveSSPSite += 1; }	  
-						else if (sspmwebj_item.ProcessType.Equals("O")) { ActiveSSPSPro += 1; }
+						if (iMegaProcessProvider.ProcessType.Equals("I")) { ActiveSSPSite += 1; }	  
+						else if (iMegaProcessProvider.ProcessType.Equals("O")) { ActiveSSPSPro += 1; }
                         
                         ActiveMegaProcessCount += 1;
 
-						GBMM_DATAREAD_AVG   += sspmwebj_item.GBMM_DATAREAD_AVG * sspmwebj_item.GBMM_DATAREAD_CNT;
-						GBMM_DATAWRITE_AVG  += sspmwebj_item.GBMM_DATAWRITE_AVG * sspmwebj_item.GBMM_DATAWRITE_CNT;
-						GBMM_BLOBREAD_AVG   += sspmwebj_item.GBMM_BLOBREAD_AVG * sspmwebj_item.GBMM_BLOBREAD_CNT;
-						GBMM_BLOBWRITE_AVG  += sspmwebj_item.GBMM_BLOBWRITE_AVG * sspmwebj_item.GBMM_BLOBWRITE_CNT;
-						RDBMS_DATAREAD_AVG  += sspmwebj_item.RDBMS_DATAREAD_AVG * sspmwebj_item.RDBMS_DATAREAD_CNT;
-						RDBMS_DATAWRITE_AVG += sspmwebj_item.RDBMS_DATAWRITE_AVG * sspmwebj_item.RDBMS_DATAWRITE_CNT;
-						RDBMS_BLOBREAD_AVG  += sspmwebj_item.RDBMS_BLOBREAD_AVG * sspmwebj_item.RDBMS_BLOBREAD_CNT;
-						RDBMS_BLOBWRITE_AVG += sspmwebj_item.RDBMS_BLOBWRITE_AVG * sspmwebj_item.RDBMS_BLOBWRITE_CNT;
+						GBMM_DATAREAD_AVG   += iMegaProcessProvider.GBMM_DATAREAD_AVG * iMegaProcessProvider.GBMM_DATAREAD_CNT;
+						GBMM_DATAWRITE_AVG  += iMegaProcessProvider.GBMM_DATAWRITE_AVG * iMegaProcessProvider.GBMM_DATAWRITE_CNT;
+						GBMM_BLOBREAD_AVG   += iMegaProcessProvider.GBMM_BLOBREAD_AVG * iMegaProcessProvider.GBMM_BLOBREAD_CNT;
+						GBMM_BLOBWRITE_AVG  += iMegaProcessProvider.GBMM_BLOBWRITE_AVG * iMegaProcessProvider.GBMM_BLOBWRITE_CNT;
+						RDBMS_DATAREAD_AVG  += iMegaProcessProvider.RDBMS_DATAREAD_AVG * iMegaProcessProvider.RDBMS_DATAREAD_CNT;
+						RDBMS_DATAWRITE_AVG += iMegaProcessProvider.RDBMS_DATAWRITE_AVG * iMegaProcessProvider.RDBMS_DATAWRITE_CNT;
+						RDBMS_BLOBREAD_AVG  += iMegaProcessProvider.RDBMS_BLOBREAD_AVG * iMegaProcessProvider.RDBMS_BLOBREAD_CNT;
+						RDBMS_BLOBWRITE_AVG += iMegaProcessProvider.RDBMS_BLOBWRITE_AVG * iMegaProcessProvider.RDBMS_BLOBWRITE_CNT;
                         
-						GBMM_DATAREAD_CNT   += sspmwebj_item.GBMM_DATAREAD_CNT;
-						GBMM_DATAWRITE_CNT  += sspmwebj_item.GBMM_DATAWRITE_CNT;
-						GBMM_BLOBREAD_CNT   += sspmwebj_item.GBMM_BLOBREAD_CNT;
-						GBMM_BLOBWRITE_CNT  += sspmwebj_item.GBMM_BLOBWRITE_CNT;
-						RDBMS_DATAREAD_CNT  += sspmwebj_item.RDBMS_DATAREAD_CNT;
-						RDBMS_DATAWRITE_CNT += sspmwebj_item.RDBMS_DATAWRITE_CNT;
-						RDBMS_BLOBREAD_CNT  += sspmwebj_item.RDBMS_BLOBREAD_CNT;
-						RDBMS_BLOBWRITE_CNT += sspmwebj_item.RDBMS_BLOBWRITE_CNT;
+						GBMM_DATAREAD_CNT   += iMegaProcessProvider.GBMM_DATAREAD_CNT;
+						GBMM_DATAWRITE_CNT  += iMegaProcessProvider.GBMM_DATAWRITE_CNT;
+						GBMM_BLOBREAD_CNT   += iMegaProcessProvider.GBMM_BLOBREAD_CNT;
+						GBMM_BLOBWRITE_CNT  += iMegaProcessProvider.GBMM_BLOBWRITE_CNT;
+						RDBMS_DATAREAD_CNT  += iMegaProcessProvider.RDBMS_DATAREAD_CNT;
+						RDBMS_DATAWRITE_CNT += iMegaProcessProvider.RDBMS_DATAWRITE_CNT;
+						RDBMS_BLOBREAD_CNT  += iMegaProcessProvider.RDBMS_BLOBREAD_CNT;
+						RDBMS_BLOBWRITE_CNT += iMegaProcessProvider.RDBMS_BLOBWRITE_CNT;
 						
-						ERRORS           += sspmwebj_item.ERRORS          ;
-						HANDLES          += sspmwebj_item.HANDLES         ;
-						VIRTUALMEM       += sspmwebj_item.VIRTUALMEM      ;
-						WORKINGSET       += sspmwebj_item.WORKINGSET      ;
-						HXX              += sspmwebj_item.HXX             ;
-						HLST             += sspmwebj_item.HLST            ;
-						JSONOBJ          += sspmwebj_item.JSONOBJ         ;
-						GDIOBJ           += sspmwebj_item.GDIOBJ          ;
+						ERRORS           += iMegaProcessProvider.ERRORS          ;
+						HANDLES          += iMegaProcessProvider.HANDLES         ;
+						VIRTUALMEM       += iMegaProcessProvider.VIRTUALMEM      ;
+						WORKINGSET       += iMegaProcessProvider.WORKINGSET      ;
+						HXX              += iMegaProcessProvider.HXX             ;
+						HLST             += iMegaProcessProvider.HLST            ;
+						JSONOBJ          += iMegaProcessProvider.JSONOBJ         ;
+						GDIOBJ           += iMegaProcessProvider.GDIOBJ          ;
 
                     }
                 }

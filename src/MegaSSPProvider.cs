@@ -62,11 +62,11 @@ namespace melbenex
             bool bRetour = false;
             try
             {	
-                string sinstancename = sFields[3] + "|" + sFields[53];
+                string sEventDetails = sFields[3] + "|" + sFields[53];
                 if (bReady)
                 {
                     // process specific wmi event 
-                    MegaProcessEvent.Publish(sinstancename);
+                    MegaProcessEvent.Publish(sEventDetails);
                 }
                 bRetour = true ;
             }

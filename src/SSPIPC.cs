@@ -34,12 +34,12 @@ namespace melbenex
             m_nSocketPort = 27027;
             try
             {
-                Microsoft.Win32.RegistryKey hkcuKey;
-                hkcuKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\MEGA\\WEB ACCESS SERVER\\7.1");
-                if (hkcuKey != null)
+                Microsoft.Win32.RegistryKey hklmKey;
+                hklmKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\MEGA\\WEB ACCESS SERVER\\7.1");
+                if (hklmKey != null)
                 {
-                    m_nSocketPort = Convert.ToInt32(hkcuKey.GetValue("SocketPort", 27027));
-                    String sSocketAddress = (String)hkcuKey.GetValue("SocketAddress");
+                    m_nSocketPort = Convert.ToInt32(hklmKey.GetValue("SocketPort", 27027));
+                    String sSocketAddress = (String)hklmKey.GetValue("SocketAddress");
                     if (sSocketAddress != null)
                     {
                         m_ipAddress = IPAddress.Parse(sSocketAddress);

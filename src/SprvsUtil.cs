@@ -193,34 +193,34 @@ namespace melbenex
       public bool SaveDomain( ref System.IO.StreamWriter  file )
       {
           bool    bOk = false;
-          String  s1 = "";
-          String  s2 = "";
+          String  sMaxLine = "";
+          String  sMinLine = "";
 
           for (int nCol = 0; nCol < SprvsUtil.SPRVSCOL_EMPTY; nCol++)
           { 
               if (SprvsUtil.SPRVSCOLS_INFOS[nCol, SprvsUtil.SPRVSCOLINFO_DOMAIN].Equals(true))
               {
-                 s1 += naMax[nCol];
-                 s2 += naMin[nCol];
+                 sMaxLine += naMax[nCol];
+                 sMinLine += naMin[nCol];
               }
               else
               if (nCol== SprvsUtil.SPRVSCOL_EVENTNAME)
               {
-                 s1 += sEventKey;
-                 s2 += sEventKey;
+                 sMaxLine += sEventKey;
+                 sMinLine += sEventKey;
               }
               else
               if (nCol== SprvsUtil.SPRVSCOL_EVENTTYPE)
               {
-                 s1 += sEventType;
-                 s2 += sEventType;
+                 sMaxLine += sEventType;
+                 sMinLine += sEventType;
               }
-              s1 += "\t";
-              s2 += "\t";
+              sMaxLine += "\t";
+              sMinLine += "\t";
           } 
 
-          file.WriteLine( s1 );
-          file.WriteLine( s2 );
+          file.WriteLine( sMaxLine );
+          file.WriteLine( sMinLine );
 
         return bOk;
       }
