@@ -380,11 +380,11 @@ namespace melbenex
                 }
                 else if (sCols[(int)CDefs.SPRVS_EVENT_TYPE].Equals("W"))
                 {
-                    MegaAlertEvent.Publish(1, sCols[(int)CDefs.SPRVS_EVENT_CODE], ref sCols);
+                    MegaAlertEvent.Publish(MegaAlertEvent.MEGAALERTEVENTTYPE_ALERT, sCols[(int)CDefs.SPRVS_EVENT_CODE], ref sCols);
                 }
                 else if (sCols[(int)CDefs.SPRVS_EVENT_TYPE].Equals("E"))
                 {
-                    MegaAlertEvent.Publish(2, "", ref sCols);
+                    MegaAlertEvent.Publish(MegaAlertEvent.MEGAALERTEVENTTYPE_ERROR, "", ref sCols);
                 }
                 else if (sCols[(int)CDefs.SPRVS_EVENT_TYPE].Equals("A") || sCols[(int)CDefs.SPRVS_EVENT_TYPE].Equals("S"))
                 {
@@ -395,12 +395,12 @@ namespace melbenex
                         if (!m_domain.IsValueInDomain(sCols[(int)CDefs.SPRVS_EVENT_TYPE], sCols[(int)CDefs.SPRVS_EVENT_CODE], i, sCols[i]))
                         {
                             bBadDomain = true;
-                            sCols_ndx += (string)SprvsUtil.SPRVSCOLS_INFOS[i, 0];
+                            sCols_ndx += SprvsUtil.SPRVSCOLS_INFOS[i, SprvsUtil.SPRVSCOLINFO_NAME];
                             sCols_ndx += "("+i+");";
                         }
                     }
                     if (bBadDomain) {
-                        MegaAlertEvent.Publish(0, sCols_ndx, ref sCols);
+                        MegaAlertEvent.Publish(MegaAlertEvent.MEGAALERTEVENTTYPE_OUTOFDOMAIN, sCols_ndx, ref sCols);
                     }
                 }
 

@@ -137,9 +137,9 @@ namespace melbenex
         {
             Details = sEventDetails;
 
-            if (nAlertType<0 || nAlertType>3)
+            if (nAlertType<0 || nAlertType>MEGAALERTEVENTTYPE_UNDEFINED)
             {
-                nAlertType = 3;
+                nAlertType = MEGAALERTEVENTTYPE_UNDEFINED;
             }
 
             AlertType = MegaAlertEvent.MEGAALERTTYPE[nAlertType];

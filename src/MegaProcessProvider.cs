@@ -162,7 +162,7 @@ namespace melbenex {
         // including 2 initialize fields values for class implementation purposes 
         public MegaProcessProvider(string sMegaProcess, ref String[] sFields) {
             MegaProcessKey = sMegaProcess;
-            ProcessType = sFields[50];
+            ProcessType = sFields[SprvsUtil.SPRVSCOL_PTYPE];
            
         }
 
@@ -195,7 +195,7 @@ namespace melbenex {
 
             public Boolean ComputeSprvsData(ref String[] sFields, Boolean bReady) {
                  Boolean bReturnValue = true;
-                if (sFields[51].Equals("S")){
+                if (sFields[SprvsUtil.SPRVSCOL_EVENTTYPE].Equals("S")){
  
                     
                    

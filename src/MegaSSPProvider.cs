@@ -62,7 +62,7 @@ namespace melbenex
             bool bRetour = false;
             try
             {	
-                string sEventDetails = sFields[3] + "|" + sFields[53];
+                string sEventDetails = sFields[SprvsUtil.SPRVSCOL_EVENTNAME] + "|" + sFields[SprvsUtil.SPRVSCOL_EVENTDATA];
                 if (bReady)
                 {
                     // process specific wmi event 
@@ -72,7 +72,7 @@ namespace melbenex
             }
             catch (Exception e)
             {
-                ProviderLog.ErrorReport("ERR010 - fail to fire wmi event [" + sFields[3] + "] : " + e.Message);
+                ProviderLog.ErrorReport("ERR010 - fail to fire wmi event [" + sFields[SprvsUtil.SPRVSCOL_EVENTNAME] + "] : " + e.Message);
             }
 
             return bRetour;

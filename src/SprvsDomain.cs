@@ -183,7 +183,7 @@ namespace melbenex
         {
             bool bRet = true;
 
-            if (m_bLoaded && (bool)SprvsUtil.SPRVSCOLS_INFOS[nCol, 2])
+            if (m_bLoaded && (bool)SprvsUtil.SPRVSCOLS_INFOS[nCol, SprvsUtil.SPRVSCOLINFO_DOMAIN])
             {
                 if (sEventType.Equals("S"))
                 {
