@@ -253,7 +253,7 @@ namespace melbenex
                                         m_timerNextLog = new Timer(new TimerCallback(CheckNextSprvsLogFile),
                                                    null,
                                                    (int)timeLeft.TotalMilliseconds,
-                                                   (int)10000);
+                                                   10000);
 
 
                                     }
@@ -305,7 +305,7 @@ namespace melbenex
                     TimeSpan timeLeft = tomorrow - DateTime.Now;
                     if (timeLeft < TimeSpan.Zero) timeLeft = TimeSpan.Zero;
 
-                    m_timerNextLog.Change((int)timeLeft.TotalMilliseconds, (int)10000);
+                    m_timerNextLog.Change((int)timeLeft.TotalMilliseconds, 10000);
 
                 }
             }
@@ -451,8 +451,6 @@ namespace melbenex
         {
             if (m_bLogWatcher)
             {
-                WatcherChangeTypes wct = e.ChangeType;
-
                 FileStream fs = null;
                 StreamReader tr = null;
                 try

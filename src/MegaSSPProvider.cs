@@ -45,8 +45,7 @@ namespace melbenex
         [ManagementTask]
         public string WMIProviderRestart()
         {
-            string sRetour = CMegaSprvsData.ReInitialize();
-            return sRetour;
+            return CMegaSprvsData.ReInitialize();
         }
 
 
