@@ -123,6 +123,7 @@ namespace melbenex
                         {
                             var ad = AppDomain.CurrentDomain;
 
+                            ad.DomainUnload -= ad_DomainUnload;     // subscribed once, however often Init runs
                             ad.DomainUnload += ad_DomainUnload;
 
                             bool bSSPFound = false;
@@ -250,6 +251,10 @@ namespace melbenex
                                         TimeSpan timeLeft = tomorrow - DateTime.Now;
                                         if (timeLeft < TimeSpan.Zero) timeLeft = TimeSpan.Zero;
 
+                                        if (m_timerNextLog != null)
+                                        {
+                                            m_timerNextLog.Dispose();       // a restart checks for the next log with the new timer only
+                                        }
                                         m_timerNextLog = new Timer(new TimerCallback(CheckNextSprvsLogFile),
                                                    null,
                                                    (int)timeLeft.TotalMilliseconds,
@@ -358,7 +363,7 @@ namespace melbenex
                 }
                 bRet = true;
             }
-            else if (m_bVersionOk)
+            else if (m_bVersionOk && sLine.Split('\t').Length >= (int)CDefs.SPRVS_MAX)      // a short or partly written line holds no event
             {
                 String[] sCols;
                 Boolean bProcessAnalysis;
@@ -370,7 +375,7 @@ namespace melbenex
                     if (sCols[(int)CDefs.SPRVS_EVENT_TYPE].Equals("S"))
                     {
                         DateTime tsSSPDateTime;
-                        tsSSPDateTime = DateTime.Parse(sCols[(int)CDefs.SPRVS_DATE]);
+                        DateTime.TryParse(sCols[(int)CDefs.SPRVS_DATE], out tsSSPDateTime);     // a date that can't be read is no recent one
                         ProviderLog.ErrorReport("(DateTime.Now - timeStamp).TotalMinutes = " + (DateTime.Now - tsSSPDateTime).TotalMinutes);
                         if ((DateTime.Now - tsSSPDateTime).TotalMinutes <= 20)
                         {
@@ -439,7 +444,7 @@ namespace melbenex
                     }
                 }
             }
-            else if (!m_bVersionSignaled)
+            else if (!m_bVersionOk && !m_bVersionSignaled)
             {
                 ProviderLog.ErrorReport("ERR006 - can't read supervision log, invalid version, required version is : # Mega Supervision File Version: 1.0");
                 m_bVersionSignaled = true;
@@ -457,11 +462,10 @@ namespace melbenex
                 {
                     fs = File.Open(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     Int64 lFileLen = fs.Length;
-                    fs.Seek(m_lFileLen, SeekOrigin.Begin);
                     if (m_lFileLen > lFileLen)
-                        m_lFileLen = m_lFileLen;
-                    else
-                        m_lFileLen = lFileLen;
+                        m_lFileLen = 0;         // a log cut or replaced by a shorter one is read from its start
+                    fs.Seek(m_lFileLen, SeekOrigin.Begin);
+                    m_lFileLen = lFileLen;
 
                     tr = new StreamReader(fs);
                     String sLine;
@@ -485,7 +489,8 @@ namespace melbenex
                 }
                 try
                 {
-                    tr.Close();
+                    if (tr != null)
+                        tr.Close();
                     fs.Close();
                 }
                 catch (Exception ex)

@@ -147,24 +147,26 @@ namespace melbenex
             // log the alert 
             try
             {
-                EventLog mySLog = new EventLog("MegaLog");
-                mySLog.Source = "Mega";
-
-                switch (nAlertType)
+                using (EventLog mySLog = new EventLog("MegaLog"))
                 {
-                    case MEGAALERTEVENTTYPE_ALERT :
-                        mySLog.WriteEntry("Supervision Alert : \n" + sEventDetails, EventLogEntryType.Warning, 1000);
-                        break;
-                    case MEGAALERTEVENTTYPE_ERROR:
-                        mySLog.WriteEntry("Mega Error occured : \n" + sEventDetails+"\n\n"+getFieldsReportString(ref sFields), EventLogEntryType.Error, 2000);
-                        break;
-                    case MEGAALERTEVENTTYPE_OUTOFDOMAIN :
-                        mySLog.WriteEntry("Out of domain supervision indicators : \n" + sEventDetails + "\n\n" + getFieldsReportString(ref sFields), EventLogEntryType.Warning, 3000);
-                        break;
-                    default :
-                        mySLog.WriteEntry("unkown event :\n"+ sEventDetails, EventLogEntryType.Information, 4000);
-                        break;
+                    mySLog.Source = "Mega";
 
+                    switch (nAlertType)
+                    {
+                        case MEGAALERTEVENTTYPE_ALERT :
+                            mySLog.WriteEntry("Supervision Alert : \n" + sEventDetails, EventLogEntryType.Warning, 1000);
+                            break;
+                        case MEGAALERTEVENTTYPE_ERROR:
+                            mySLog.WriteEntry("Mega Error occured : \n" + sEventDetails+"\n\n"+getFieldsReportString(ref sFields), EventLogEntryType.Error, 2000);
+                            break;
+                        case MEGAALERTEVENTTYPE_OUTOFDOMAIN :
+                            mySLog.WriteEntry("Out of domain supervision indicators : \n" + sEventDetails + "\n\n" + getFieldsReportString(ref sFields), EventLogEntryType.Warning, 3000);
+                            break;
+                        default :
+                            mySLog.WriteEntry("unkown event :\n"+ sEventDetails, EventLogEntryType.Information, 4000);
+                            break;
+
+                    }
                 }
 
                 

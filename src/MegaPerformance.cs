@@ -152,7 +152,7 @@ namespace melbenex
                     {
                         continue;       // no snapshot of that process yet
                     }
-                    dRef = DateTime.Parse(iMegaProcessProvider.EVENTSENDTIME);
+                    DateTime.TryParse(iMegaProcessProvider.EVENTSENDTIME, out dRef);     // a time that can't be read is not in the window
                     ProviderLog.ErrorReport("process (DateTime.Now - timeStamp).TotalMinutes = "+(DateTime.Now- dRef).TotalMinutes);
                     if ((DateTime.Now- dRef).TotalMinutes <= 4 )
                     {
@@ -206,6 +206,7 @@ namespace melbenex
             }
             catch (Exception)
             {
+                bRetour = false;
             }
 
             return bRetour;

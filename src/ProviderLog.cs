@@ -20,15 +20,17 @@ namespace melbenex
                 try
                 {
                     Monitor.Enter(m_csLog);
-                    m_sWmiProviderLog = Path.Combine(Path.GetTempPath(), "MWP_" + Path.GetRandomFileName() + ".txt");
-                    RegistryKey loKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).CreateSubKey(@"Mega\WmiProvider");
-                    if (loKey != null)
+                    m_sWmiProviderLog = m_sWmiProviderLog ?? Path.Combine(Path.GetTempPath(), "MWP_" + Path.GetRandomFileName() + ".txt");     // another thread may have named it while this one waited
+                    using (RegistryKey loKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Mega\WmiProvider"))
                     {
-                        loKey.SetValue("LogFileName", m_sWmiProviderLog);
-                        object loVerbose = loKey.GetValue("VerboseLevel");
-                        if (loVerbose != null)
+                        if (loKey != null)
                         {
-                            m_lVerboseLevel = (Int32)loVerbose;
+                            loKey.SetValue("LogFileName", m_sWmiProviderLog);
+                            object loVerbose = loKey.GetValue("VerboseLevel");
+                            if (loVerbose != null)
+                            {
+                                m_lVerboseLevel = Convert.ToInt64(loVerbose);
+                            }
                         }
                     }
                 }
@@ -66,10 +68,12 @@ namespace melbenex
             }
             try
             {
-                RegistryKey loKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).CreateSubKey(@"Mega\WmiProvider");
-                if (loKey != null)
+                using (RegistryKey loKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Mega\WmiProvider"))
                 {
-                    loKey.SetValue("LastVerbose", sInfo);
+                    if (loKey != null)
+                    {
+                        loKey.SetValue("LastVerbose", sInfo);
+                    }
                 }
             }
             catch (Exception)
@@ -83,10 +87,12 @@ namespace melbenex
             WriteToLog("INFO-" + sInfo);
             try
             {
-                RegistryKey loKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).CreateSubKey(@"Mega\WmiProvider");
-                if (loKey != null)
+                using (RegistryKey loKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Mega\WmiProvider"))
                 {
-                    loKey.SetValue("LastInfo", sInfo);
+                    if (loKey != null)
+                    {
+                        loKey.SetValue("LastInfo", sInfo);
+                    }
                 }
             }
             catch (Exception)
@@ -98,10 +104,12 @@ namespace melbenex
             WriteToLog("ERROR-" + sError);
             try
             {
-                RegistryKey loKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).CreateSubKey(@"Mega\WmiProvider");
-                if (loKey != null)
+                using (RegistryKey loKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Mega\WmiProvider"))
                 {
-                    loKey.SetValue("LastError", sError);
+                    if (loKey != null)
+                    {
+                        loKey.SetValue("LastError", sError);
+                    }
                 }
             }
             catch (Exception)
@@ -114,31 +122,33 @@ namespace melbenex
                 try
                 {
                     Monitor.Enter(m_csLog);
-                    StreamWriter sw;
-                    sw = new StreamWriter(GetLogFileName(), true);
-                    if (sw != null)
+                    using (StreamWriter sw = new StreamWriter(GetLogFileName(), true))      // closed even when a write fails
                     {
-                        if (m_bHeader)
+                        if (sw != null)
                         {
-                            sw.WriteLine("#Wmi Provider Plugin For Mega Supervision Data");
-                            sw.WriteLine("#Version 0.1");
-                            sw.WriteLine("#Verbose level " + m_lVerboseLevel);
-                            m_bHeader = false;
+                            if (m_bHeader)
+                            {
+                                sw.WriteLine("#Wmi Provider Plugin For Mega Supervision Data");
+                                sw.WriteLine("#Version 0.1");
+                                sw.WriteLine("#Verbose level " + m_lVerboseLevel);
+                                m_bHeader = false;
+                            }
+                            sw.WriteLine(DateTime.Now.ToString() + " " + sLine);
+                            sw.Flush();
+                            sw.Close();
                         }
-                        sw.WriteLine(DateTime.Now.ToString() + " " + sLine);
-                        sw.Flush();
-                        sw.Close();
                     }
                 }
                 catch (Exception ex)
                 {
-                    RegistryKey loKey;
                     try
                     {
-                        loKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).CreateSubKey(@"Mega\WmiProvider");
-                        if (loKey != null)
+                        using (RegistryKey loKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Mega\WmiProvider"))
                         {
-                            loKey.SetValue("WriteToLogException", "log:" + m_sWmiProviderLog + "; exception:" + ex.Message);
+                            if (loKey != null)
+                            {
+                                loKey.SetValue("WriteToLogException", "log:" + m_sWmiProviderLog + "; exception:" + ex.Message);
+                            }
                         }
                     }
                     catch (Exception)

@@ -23,7 +23,7 @@ namespace melbenex
 
                 host = Dns.GetHostEntry(Dns.GetHostName());
 
-                m_ipAddress = host.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
+                m_ipAddress = host.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback;     // the SSP listens on this machine
             }
             catch (Exception e)
             {
@@ -34,15 +34,16 @@ namespace melbenex
             m_nSocketPort = 27027;
             try
             {
-                Microsoft.Win32.RegistryKey hklmKey;
-                hklmKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\MEGA\\WEB ACCESS SERVER\\7.1");
-                if (hklmKey != null)
+                using (Microsoft.Win32.RegistryKey hklmKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\MEGA\\WEB ACCESS SERVER\\7.1"))
                 {
-                    m_nSocketPort = Convert.ToInt32(hklmKey.GetValue("SocketPort", 27027));
-                    String sSocketAddress = (String)hklmKey.GetValue("SocketAddress");
-                    if (sSocketAddress != null)
+                    if (hklmKey != null)
                     {
-                        m_ipAddress = IPAddress.Parse(sSocketAddress);
+                        m_nSocketPort = Convert.ToInt32(hklmKey.GetValue("SocketPort", 27027));
+                        String sSocketAddress = (String)hklmKey.GetValue("SocketAddress");
+                        if (sSocketAddress != null)
+                        {
+                            m_ipAddress = IPAddress.Parse(sSocketAddress);
+                        }
                     }
                 }
             }
@@ -110,14 +111,16 @@ namespace melbenex
                 bSSPFound = true;
                 try
                 {
-                    Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    IPEndPoint ep = new IPEndPoint(m_ipAddress, m_nSocketPort);
-                    s.Connect(ep);
-                    byte[] data = System.Text.Encoding.ASCII.GetBytes(sCmd);
-                    s.Send(data);
-                    byte[] recv = new byte[4096];
-                    int nRecv = s.Receive(recv);
-                    sRet = System.Text.Encoding.ASCII.GetString(recv, 0, nRecv);
+                    using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))     // closed once answered, or on failure
+                    {
+                        IPEndPoint ep = new IPEndPoint(m_ipAddress, m_nSocketPort);
+                        s.Connect(ep);
+                        byte[] data = System.Text.Encoding.ASCII.GetBytes(sCmd);
+                        s.Send(data);
+                        byte[] recv = new byte[4096];
+                        int nRecv = s.Receive(recv);
+                        sRet = System.Text.Encoding.ASCII.GetString(recv, 0, nRecv);
+                    }
                 }
                 catch (Exception e)
                 {

@@ -23,13 +23,13 @@ namespace melbenex
             string sRes = sDefValue;
             try
             {
-                RegistryKey hMegaKey;
-                hMegaKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mega");
-                RegistryKey hCfgKey;
-                hCfgKey = hMegaKey.OpenSubKey(sSubKey);
-                if (hCfgKey != null)
+                using (RegistryKey hMegaKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mega"))
+                using (RegistryKey hCfgKey = hMegaKey.OpenSubKey(sSubKey))
                 {
-                    sRes = (string)hCfgKey.GetValue(sName, sDefValue);
+                    if (hCfgKey != null)
+                    {
+                        sRes = (string)hCfgKey.GetValue(sName, sDefValue);
+                    }
                 }
             }
             catch (Exception)

@@ -221,6 +221,7 @@ namespace melbenex
 
           file.WriteLine( sMaxLine );
           file.WriteLine( sMinLine );
+          bOk = true;
 
         return bOk;
       }

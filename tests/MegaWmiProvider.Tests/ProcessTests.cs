@@ -76,6 +76,32 @@ namespace melbenex.Tests
         }
 
         [Fact]
+        public void ShortLinesAndUnreadableDatesAreSkippedAndTheLinesAfterThemRead()
+        {
+            string[] sNoDate = Snapshot("nodate", "1");
+            sNoDate[0] = "no date";
+            string sLog = m_fixture.WriteLog("short.txt", ProviderFixture.Header,
+                "short", ProviderFixture.Line(sNoDate), ProviderFixture.Line(Snapshot("afterstart", "1")));
+            m_fixture.Restart(sLog);
+
+            Assert.NotNull(MegaProcessProvider.GetInstance("afterstartpid"));
+
+            ProviderFixture.Append(sLog, new[] { "short" }, Snapshot("afterbatch", "1"));
+            Assert.True(ProviderFixture.WaitUntil(() => MegaProcessProvider.GetInstance("afterbatchpid") != null));
+        }
+
+        [Fact]
+        public void ALogReplacedByAShorterOneIsReadFromItsStart()
+        {
+            m_fixture.Restart(m_fixture.WriteLog("cut.txt", ProviderFixture.Header,
+                ProviderFixture.Line(Snapshot("cut1", "1")), ProviderFixture.Line(Snapshot("cut2", "1"))));
+
+            m_fixture.WriteLog("cut.txt", ProviderFixture.Header, ProviderFixture.Line(Snapshot("replacing", "1")));
+
+            Assert.True(ProviderFixture.WaitUntil(() => MegaProcessProvider.GetInstance("replacingpid") != null));
+        }
+
+        [Fact]
         public void NewLinesUpdateTheirProcessAndFireAMegaProcessEvent()
         {
             string sLog = m_fixture.WriteLog("watched.txt", ProviderFixture.Header, ProviderFixture.Line(Snapshot("watched", "1")));
@@ -145,7 +171,9 @@ namespace melbenex.Tests
             Assert.Equal(2, performance.ERRORS);
 
             sSpro[17] = "90";
-            ProviderFixture.Append(sLog, ProviderFixture.Cols("A", "nosnapshot", 0), sSpro);      // a process with no snapshot yet is left out
+            string[] sNoTime = ProviderFixture.Cols("S", "notime", 0);
+            sNoTime[0] = "no time";
+            ProviderFixture.Append(sLog, ProviderFixture.Cols("A", "nosnapshot", 0), sNoTime, sSpro);      // a process with no snapshot yet, or no time read, is left out
             Assert.True(ProviderFixture.WaitUntil(() => ProviderFixture.Performance().GBMM_DATAREAD_CNT == 100
                 && ProviderFixture.Performance().GBMM_DATAREAD_AVG == 28));     // (10 * 10 + 90 * 30) / 100
         }
