@@ -363,14 +363,18 @@ namespace melbenex
                 }
                 bRet = true;
             }
-            else if (m_bVersionOk && sLine.Split('\t').Length >= (int)CDefs.SPRVS_MAX)      // a short or partly written line holds no event
+            else if (m_bVersionOk)
             {
                 String[] sCols;
                 Boolean bProcessAnalysis;
 
                 sCols = sLine.Split('\t');
                 bProcessAnalysis = !bInit;
-                if (bInit)
+                if (sCols.Length < (int)CDefs.SPRVS_MAX)
+                {
+                    bProcessAnalysis = false;       // a short or partly written line holds no event
+                }
+                else if (bInit)
                 {
                     if (sCols[(int)CDefs.SPRVS_EVENT_TYPE].Equals("S"))
                     {
@@ -444,7 +448,7 @@ namespace melbenex
                     }
                 }
             }
-            else if (!m_bVersionOk && !m_bVersionSignaled)
+            else if (!m_bVersionSignaled)
             {
                 ProviderLog.ErrorReport("ERR006 - can't read supervision log, invalid version, required version is : # Mega Supervision File Version: 1.0");
                 m_bVersionSignaled = true;
